@@ -8,8 +8,7 @@ namespace LoadAssembly
     {
         public static void Main(String[] args)
         {
-            ZANG_AssemblyLoader.ZANG_AssemblyLoader loader = new ZANG_AssemblyLoader.ZANG_AssemblyLoader();
-            loader.Initialize();
+            new ZANG_AssemblyLoader.ZANG_AssemblyLoader().Initialize();
 
             foreach (String name in args)
             {

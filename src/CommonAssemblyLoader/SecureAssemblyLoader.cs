@@ -33,7 +33,7 @@ namespace CommonAssemblyLoader
         protected void InitializeLogging()
         {
             //
-            // Send Debug output to "<temp folder>\<loader class name>.log", once per process.
+            // Debug output goes to "<temp folder>\<loader class name>.log".
             //
             String name = GetType().Name;
             if (Debug.Listeners[name] == null)
@@ -46,8 +46,7 @@ namespace CommonAssemblyLoader
         private Assembly ResolveAssembly(Object sender, ResolveEventArgs args)
         {
             //
-            // Only listed assemblies are loaded, from the first search path that holds one
-            // signed by a valid signer; otherwise the request fails as it would without us.
+            // A listed assembly, from the first search path holding one signed by a valid signer.
             //
             String name = new AssemblyName(args.Name).Name;
             if (!Array.Exists(ValidAssemblyNames, valid => String.Equals(valid, name, StringComparison.OrdinalIgnoreCase)))
@@ -75,9 +74,6 @@ namespace CommonAssemblyLoader
             }
             catch (CryptographicException)
             {
-                //
-                // Not signed.
-                //
                 return false;
             }
         }
