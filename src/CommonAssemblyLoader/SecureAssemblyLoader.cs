@@ -32,9 +32,6 @@ namespace CommonAssemblyLoader
 
         protected void InitializeLogging()
         {
-            //
-            // Debug output goes to "<temp folder>\<loader class name>.log".
-            //
             String name = GetType().Name;
             if (Debug.Listeners[name] == null)
             {
@@ -46,7 +43,7 @@ namespace CommonAssemblyLoader
         private Assembly ResolveAssembly(Object sender, ResolveEventArgs args)
         {
             //
-            // A listed assembly, from the first search path holding one signed by a valid signer.
+            // A listed assembly, from the first search path holding one signed by a valid, trusted signer.
             //
             String name = new AssemblyName(args.Name).Name;
             if (!Array.Exists(ValidAssemblyNames, valid => String.Equals(valid, name, StringComparison.OrdinalIgnoreCase)))
@@ -70,7 +67,9 @@ namespace CommonAssemblyLoader
             try
             {
                 X509Certificate2 signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
-                return Array.IndexOf(ValidSigners, signer.GetNameInfo(X509NameType.SimpleName, false)) >= 0;
+                X509Chain chain = new X509Chain();
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                return chain.Build(signer) && Array.IndexOf(ValidSigners, signer.GetNameInfo(X509NameType.SimpleName, false)) >= 0;
             }
             catch (CryptographicException)
             {

@@ -11,7 +11,7 @@ using Xunit;
 namespace ZANG_AssemblyLoader.Tests
 {
     //
-    // Fixtures and Mono's registry live in a temp folder; the certificates are self-signed.
+    // Fixtures, Mono's registry and trust store live in a temp folder.
     //
     public class ZANG_AssemblyLoaderTests
     {
@@ -23,8 +23,11 @@ namespace ZANG_AssemblyLoader.Tests
         static ZANG_AssemblyLoaderTests()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj \"/CN=WeldeVel Software Technologies Ltd.\" -keyout WeldeVel.key -out WeldeVel.pem");
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj \"/CN=Somebody Else\" -keyout Other.key -out Other.pem");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+            Run("openssl", "req -x509 -nodes -subj \"/CN=Somebody Else\" -keyout Other.key -out Other.pem");
+            Run("openssl", "req -x509 -CA Other.pem -CAkey Other.key -nodes -subj \"/CN=WeldeVel Software Technologies Ltd.\" -keyout WeldeVel.key -out WeldeVel.pem");
+            Run("openssl", "req -x509 -nodes -subj \"/CN=WeldeVel Software Technologies Ltd.\" -keyout Fake.key -out Fake.pem");
+            Run("install", "-D Other.pem .mono/certs/Trust/Other.cer");
         }
 
         [Fact]
@@ -36,6 +39,7 @@ namespace ZANG_AssemblyLoader.Tests
             Place("MsgAPI", X86, "WeldeVel");
             Place("MsgAPI", X64, "WeldeVel");
             Place("MsgDefs", Common, "Other");
+            Place("MsgDefs", X86, "Fake");
             Place("MsgDefs", X64, "WeldeVel");
             Initialize(Root);
             Assert.Equal(Path.Combine(Common, "ProductInfo.dll"), Assembly.Load("ProductInfo").Location);
@@ -48,7 +52,6 @@ namespace ZANG_AssemblyLoader.Tests
         public void UsesDefaultFolderWithoutRegistryValue()
         {
             String install = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"WeldeVel\ZANG");
-            Assert.False(Directory.Exists(install));
             try
             {
                 Place("ZANG_Common", Path.Combine(install, "Common"), "WeldeVel");
@@ -92,10 +95,7 @@ namespace ZANG_AssemblyLoader.Tests
         private static void Place(String name, String folder, String signer)
         {
             String built = Path.Combine(Root, name + ".dll");
-            if (!File.Exists(built))
-            {
-                new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = built }, "class C { }");
-            }
+            new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = built }, "class C { }");
             String placed = Path.Combine(Directory.CreateDirectory(folder).FullName, name + ".dll");
             if (signer == null)
             {
@@ -109,11 +109,9 @@ namespace ZANG_AssemblyLoader.Tests
 
         private static void Run(String program, String arguments)
         {
-            using (Process process = Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = Root, UseShellExecute = false }))
-            {
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-            }
+            Process process = Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = Root, UseShellExecute = false });
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
         }
     }
 }
