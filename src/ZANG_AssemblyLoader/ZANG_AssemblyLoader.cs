@@ -32,7 +32,6 @@ namespace ZANG_AssemblyLoader
             get
             {
                 return new String[] { "AsyncIO",
-                                      "CommonDotNET",
                                       "CommonConfig",
                                       "CommonDotNET",
                                       "CommonStore",
